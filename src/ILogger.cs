@@ -1,0 +1,7 @@
+namespace almedor.SkinBuilder
+{
+    public interface ILogger
+    {
+        void Log(string message);
+    }
+}
