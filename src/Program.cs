@@ -20,6 +20,7 @@ namespace almedor.SkinBuilder
             {
                 var svc = new Service();
                 svc.Start();
+                return;
             }
 
             if (list.Count == 1)
@@ -92,19 +93,19 @@ namespace almedor.SkinBuilder
                 list.Remove("-v");
             }
             var libraryPath = string.Empty;
-            if (list.Contains("-l"))
+            if (list.Contains("-l") && list.IndexOf("-l") + 1 < list.Count)
             {
                 var pos = list.IndexOf("-l");
-                // -l must be followed by a path. Both tokens are removed together.
+                // -l must be followed by a path. Both tokens are removed together; a last -l ends up as a file name.
                 libraryPath = list[pos + 1];
                 list.RemoveRange(pos, 2);
             }
 
 			var projectPath = string.Empty;
-            if (list.Contains("-p"))
+            if (list.Contains("-p") && list.IndexOf("-p") + 1 < list.Count)
 			{
 				var pos = list.IndexOf("-p");
-				// -p must be followed by a path. Both tokens are removed together.
+				// -p must be followed by a path. Both tokens are removed together; a last -p ends up as a file name.
 				projectPath = list[pos + 1];
 				list.RemoveRange(pos, 2);
 			}
@@ -123,7 +124,7 @@ namespace almedor.SkinBuilder
                     // the directory part adds no files.
                     if (!dir.Contains("*"))
                     {
-                        files.AddRange(System.IO.Directory.GetFiles(dir, pattern));
+                        files.AddRange(System.IO.Directory.GetFiles(dir == string.Empty ? "." : dir, pattern));
                     }
                 }
                 else
