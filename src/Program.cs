@@ -3,7 +3,6 @@ namespace almedor.SkinBuilder
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using System.ServiceProcess;
     using System.Threading;
 
     using ServiceLib;
