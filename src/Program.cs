@@ -49,7 +49,7 @@ namespace almedor.SkinBuilder
 
             var asServer = false;
             var inThread = false;
-            var time = new TimeSpan(0);
+            var time = TimeSpan.Zero;
 
             if (list.Contains("-s"))
             {
